@@ -50,8 +50,9 @@ namespace allaTor
       Assert.Equal(@"Name of ftdibus\vid_0403+pid_6001+ralvivo-au_\0000", first.FriendlyName);
       Assert.Equal("serial",                                             first.Service);
       Assert.Equal("COM3",                                               first.PortName);
-      Assert.True (serial.Single(d => d.ID2 == "0001").IsSerEnum);
-      Assert.Equal("",                                                   serial.Single(d => d.ID2 == "0001").PortName);
+      ComDB.FoundDevice  second  = serial.Single(d => d.ID2 == "0001");
+      Assert.True (second.IsSerEnum);
+      Assert.Equal("",                                                   second.PortName);
 
       ComDB.DeviceList  all  = ComDB.FindDevices(false);
       Assert.Equal(4, all.Count);
