@@ -25,9 +25,9 @@ namespace allaTor
                           device.IseDAQDevice ? ", instrument type " + device.ralviVoWhat : "");
       }
 
-      Int32  hComDB;
-      Int64  maxPorts;
-      int    error  = ComDB.ComDBOpen(out hComDB);
+      IntPtr  hComDB;
+      Int32   maxPorts;
+      int     error  = ComDB.ComDBOpen(out hComDB);
       if (error != ComDB.ERROR_SUCCESS) { Console.WriteLine("ComDBOpen failed: error {0}", error); return; }
 
       byte[]  usage  = new byte[256];

@@ -4,7 +4,7 @@
  *
  * The database covers COM1 to COM256. It is kept in the text file named by the environment
  * variable COMDB_FILE: the COM numbers in use, one a line. A missing file is a database with
- * every port free.
+ * every port free. A handle is, as on Windows, pointer-sized: the address of its slot in isOpen.
  */
 #include <stdio.h>
 #include <stdlib.h>
@@ -23,14 +23,15 @@
 #define HANDLES                  64
 
 static unsigned char  inUse[PORTS];        /* inUse[i] is 1 when COM(i+1) is in use */
-static unsigned char  isOpen[HANDLES];     /* handle h is open when isOpen[h] is 1 */
+static unsigned char  isOpen[HANDLES];     /* the handle &isOpen[h] is open when isOpen[h] is 1 */
 
-static int  validHandle(int32_t h)
+static int  validHandle(intptr_t h)
 {
-  return h > 0 && h < HANDLES && isOpen[h];
+  uintptr_t  i  = (uintptr_t)h - (uintptr_t)isOpen;
+  return i > 0 && i < HANDLES && isOpen[i];
 }
 
-int32_t  ComDBOpen(int32_t *PHComDB)
+int32_t  ComDBOpen(intptr_t *PHComDB)
 {
   const char  *path  = getenv("COMDB_FILE");
   FILE        *f     = path ? fopen(path, "r") : NULL;
@@ -50,12 +51,12 @@ int32_t  ComDBOpen(int32_t *PHComDB)
     fclose(f);
   }
   isOpen[h] = 1;
-  *PHComDB  = h;
+  *PHComDB  = (intptr_t)&isOpen[h];
   return ERROR_SUCCESS;
 }
 
-int32_t  ComDBGetCurrentPortUsage(int32_t HComDB, uint8_t *Buffer, int32_t BufferSize,
-                                  uint32_t ReportType, int64_t *MaxPortsReported)
+int32_t  ComDBGetCurrentPortUsage(intptr_t HComDB, uint8_t *Buffer, int32_t BufferSize,
+                                  uint32_t ReportType, uint32_t *MaxPortsReported)
 {
   int  i, n;
 
@@ -78,7 +79,7 @@ int32_t  ComDBGetCurrentPortUsage(int32_t HComDB, uint8_t *Buffer, int32_t Buffe
   return ERROR_SUCCESS;
 }
 
-int32_t  ComDBReleasePort(int32_t HComDB, int32_t ComNumber)
+int32_t  ComDBReleasePort(intptr_t HComDB, int32_t ComNumber)
 {
   const char  *path  = getenv("COMDB_FILE");
   FILE        *f;
@@ -94,9 +95,9 @@ int32_t  ComDBReleasePort(int32_t HComDB, int32_t ComNumber)
   return fclose(f) == 0 ? ERROR_SUCCESS : ERROR_CANTWRITE;
 }
 
-int32_t  ComDBClose(int32_t HComDB)
+int32_t  ComDBClose(intptr_t HComDB)
 {
   if (!validHandle(HComDB)) return ERROR_INVALID_PARAMETER;
-  isOpen[HComDB] = 0;
+  isOpen[(uintptr_t)HComDB - (uintptr_t)isOpen] = 0;
   return ERROR_SUCCESS;
 }

@@ -92,8 +92,8 @@ namespace allaTor
       File.WriteAllText(file, "1\n3\n12\n");
       Environment.SetEnvironmentVariable("COMDB_FILE", file);
 
-      Int32  db;
-      Int64  max;
+      IntPtr  db;
+      Int32   max;
       Assert.Equal(ComDB.ERROR_SUCCESS, ComDB.ComDBOpen(out db));
       Assert.Equal(ComDB.ERROR_SUCCESS, ComDB.ComDBGetCurrentPortUsage(db, null, 0, ComDB.CDB_REPORT_BYTES, out max));
       Assert.Equal(256, max);
@@ -114,10 +114,10 @@ namespace allaTor
       File.Delete(file);
     }
 
-    static int[] PortsInUse(Int32 db)
+    static int[] PortsInUse(IntPtr db)
     {
       byte[]  bytes  = new byte[256];
-      Int64   max;
+      Int32   max;
       Assert.Equal(ComDB.ERROR_SUCCESS, ComDB.ComDBGetCurrentPortUsage(db, bytes, bytes.Length, ComDB.CDB_REPORT_BYTES, out max));
       return Enumerable.Range(1, 256).Where(n => bytes[n-1] == 1).ToArray();
     }
