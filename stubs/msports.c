@@ -98,6 +98,6 @@ int32_t  ComDBReleasePort(intptr_t HComDB, int32_t ComNumber)
 int32_t  ComDBClose(intptr_t HComDB)
 {
   if (!validHandle(HComDB)) return ERROR_INVALID_PARAMETER;
-  isOpen[(uintptr_t)HComDB - (uintptr_t)isOpen] = 0;
+  *(unsigned char *)HComDB = 0;
   return ERROR_SUCCESS;
 }
